@@ -6,6 +6,7 @@ namespace LicenseHelper
 {
     public static class License
     {
+        static License() { }
 
         public const string Key = "YOUR_ASPOSE_LICENSE_BASE64";
         public const string Key2 = "YOUR_ASPOSE_LICENSE_BASE64";

@@ -103,6 +103,14 @@ namespace OCRPDF
                 return 0;
             }
 
+            return Run(args);
+        }
+
+        /// <summary>
+        /// Runs the mode that args give, behind the licence check in Main.
+        /// </summary>
+        public static Int32 Run(string[] args)
+        {
             // Exit code: 1 on success, -1 on a caught error, and 0 when the type matches no mode.
             int ret = 0;
 
