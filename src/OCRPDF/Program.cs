@@ -58,7 +58,8 @@ namespace OCRPDF
 
             ProcessStartInfo startInfo = new ProcessStartInfo("Tesseract-OCR\\\\tesseract.exe");
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            startInfo.Arguments = path0 + " " + path01 + " " + "hocr";
+            // The paths are quoted, as the temp folder may hold a space.
+            startInfo.Arguments = "\"" + path0 + "\" \"" + path01 + "\" " + "hocr";
 
             Console.WriteLine("args: " + startInfo.Arguments);
 
@@ -68,6 +69,7 @@ namespace OCRPDF
             // The output file is only complete once the process has exited, so it must not be read
             // before this.
             p.WaitForExit();
+            p.Close();
 
             StreamReader streamReader = new StreamReader(path01 + ".html");
             String result = streamReader.ReadToEnd();
@@ -122,10 +124,14 @@ namespace OCRPDF
 
             int length = args.Length;
 
-            // At least three arguments are required: input path, output path and mode.
-            inpath = args[0];
-            outpath = args[1];
-            type = args[2];
+            // At least three arguments are required: input path, output path and mode. With fewer,
+            // no mode runs.
+            if (length >= 3)
+            {
+                inpath = args[0];
+                outpath = args[1];
+                type = args[2];
+            }
             Console.WriteLine("type: '"+type+"'");
             // Quotes that may wrap a path are stripped.
             inpath = inpath.Replace("\"", "");
@@ -202,42 +208,62 @@ namespace OCRPDF
 
                 Console.WriteLine("Image PDF (Flatten it)");
 
-                Document pdfDocument = new Document(inpath);
-
-                int pages = pdfDocument.Pages.Count;
-                // Each pass renders the current first page, appends it as an image page at the end
-                // and deletes the first page. After n passes every original page has been replaced
-                // in order. With 3 pages, A B C becomes B C A', then C A' B', then A' B' C'.
-                for (int i = 1; i <= pages; i++)
+                Document pdfDocument = null;
+                try
                 {
-                    MemoryStream stream = new MemoryStream();
-                    // The page is rendered at 300 dpi with JPEG quality 100.
-                    PageDevice pageDevice = new JpegDevice(new Resolution(300), 100);
-                    pageDevice.Process(pdfDocument.Pages[1], stream);
+                    pdfDocument = new Document(inpath);
 
-                    Console.WriteLine(stream.Length);
+                    int pages = pdfDocument.Pages.Count;
+                    // Each pass renders the current first page, appends it as an image page at the end
+                    // and deletes the first page. After n passes every original page has been replaced
+                    // in order. With 3 pages, A B C becomes B C A', then C A' B', then A' B' C'.
+                    for (int i = 1; i <= pages; i++)
+                    {
+                        MemoryStream stream = new MemoryStream();
+                        // The page is rendered at 300 dpi with JPEG quality 100.
+                        PageDevice pageDevice = new JpegDevice(new Resolution(300), 100);
+                        pageDevice.Process(pdfDocument.Pages[1], stream);
 
-                    Aspose.Pdf.Page pp = pdfDocument.Pages.Add();
-                    pdfDocument.Pages.Delete(1);
-                    Aspose.Pdf.Image image = new Aspose.Pdf.Image();
-                    // Zero margins let the image fill the whole page.
-                    pp.PageInfo.Margin.Bottom = 0;
-                    pp.PageInfo.Margin.Top = 0;
-                    pp.PageInfo.Margin.Left = 0;
-                    pp.PageInfo.Margin.Right = 0;
+                        Console.WriteLine(stream.Length);
 
-                    pp.Paragraphs.Add(image);
-                    image.ImageStream = stream;
-                    // The partly flattened document is saved after every page.
-                    pdfDocument.Save(outpath);
-                    stream.Close();
+                        Aspose.Pdf.Page pp = pdfDocument.Pages.Add();
+                        pdfDocument.Pages.Delete(1);
+                        Aspose.Pdf.Image image = new Aspose.Pdf.Image();
+                        // Zero margins let the image fill the whole page.
+                        pp.PageInfo.Margin.Bottom = 0;
+                        pp.PageInfo.Margin.Top = 0;
+                        pp.PageInfo.Margin.Left = 0;
+                        pp.PageInfo.Margin.Right = 0;
+
+                        pp.Paragraphs.Add(image);
+                        image.ImageStream = stream;
+                        // The partly flattened document is saved after every page.
+                        pdfDocument.Save(outpath);
+                        stream.Close();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    String error = ex.Message;
+                    Console.WriteLine("error: " + error + "\n");
+                    ret = -1;
                 }
 
                 if (ret == 1)
                 {
-                    // The flattened file is reopened from disk before OCR.
-                    pdfDocument = new Document(outpath);
-                    pdfDocument.Convert(CallBackGetHocr);
+                    try
+                    {
+                        // The flattened file is reopened from disk before OCR.
+                        pdfDocument = new Document(outpath);
+                        pdfDocument.Convert(CallBackGetHocr);
+                    }
+                    catch (Exception ex)
+                    {
+                        String error = ex.Message;
+                        Console.WriteLine("error: " + error + "\n");
+                        ret = -1;
+                    }
+
                     if (ret == 1)
                     {
                         pdfDocument.Save(outpath);

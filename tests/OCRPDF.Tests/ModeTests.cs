@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -77,6 +78,15 @@ namespace OCRPDF.Tests
         public void Mode0OcrsImagePages()
         {
             Assert.Equal(1, Program.Run(new[] { ImagePdf(), output, "0" }));
+            AssertImagePagesWithWords();
+
+            // Mono reads the temp folder once a process, so a temp folder with a space takes a process of its own.
+            File.Delete(output);
+            ProcessStartInfo info = new ProcessStartInfo("csharp", $"-r:\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OCRPDF.exe")}\" -e 'OCRPDF.Program.Run(new[] {{ \"{ImagePdf()}\", \"{output}\", \"0\" }})'");
+            info.UseShellExecute = false;
+            info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(dir, "temp folder")).FullName;
+            using (Process process = Process.Start(info))
+                process.WaitForExit();
             AssertImagePagesWithWords();
         }
 
