@@ -37,12 +37,12 @@ namespace OCRPDF
             Console.WriteLine("- CallBackGetHocr");
 
             String path = Path.GetTempPath();
-            String path0 = path + "test" + System.DateTime.Now.ToString("ddHHmmssfff") + ".jpg";
+            String imagePath = path + "test" + System.DateTime.Now.ToString("ddHHmmssfff") + ".jpg";
             // Base name only: Tesseract adds the ".html" extension that is read back below. Both
             // names carry the time down to milliseconds.
-            String path01 = path + "test" + System.DateTime.Now.ToString("ddHHmmssfff");
+            String hocrBasePath = path + "test" + System.DateTime.Now.ToString("ddHHmmssfff");
 
-            Console.WriteLine("OCR " + path0);
+            Console.WriteLine("OCR " + imagePath);
 
             ImageCodecInfo myImageCodecInfo = GetEncoder(ImageFormat.Jpeg);
             System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Quality;
@@ -50,7 +50,7 @@ namespace OCRPDF
             EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, 100L);
             myEncoderParameters.Param[0] = myEncoderParameter;
 
-            img.Save(path0, myImageCodecInfo, myEncoderParameters);
+            img.Save(imagePath, myImageCodecInfo, myEncoderParameters);
 
             // tesseract image_file output_file_base hocr
 
@@ -59,7 +59,7 @@ namespace OCRPDF
             ProcessStartInfo startInfo = new ProcessStartInfo("Tesseract-OCR\\\\tesseract.exe");
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             // The paths are quoted, as the temp folder may hold a space.
-            startInfo.Arguments = "\"" + path0 + "\" \"" + path01 + "\" " + "hocr";
+            startInfo.Arguments = "\"" + imagePath + "\" \"" + hocrBasePath + "\" " + "hocr";
 
             Console.WriteLine("args: " + startInfo.Arguments);
 
@@ -71,18 +71,18 @@ namespace OCRPDF
             p.WaitForExit();
             p.Close();
 
-            StreamReader streamReader = new StreamReader(path01 + ".html");
+            StreamReader streamReader = new StreamReader(hocrBasePath + ".html");
             String result = streamReader.ReadToEnd();
             streamReader.Close();
 
-            Console.WriteLine("OCR " + path0);
+            Console.WriteLine("OCR " + imagePath);
 
             // Both temp files are removed only after the result has been read into memory.
-            if (File.Exists(path0))
-                File.Delete(path0);
+            if (File.Exists(imagePath))
+                File.Delete(imagePath);
 
-            if (File.Exists(path01 + ".html"))
-                File.Delete(path01 + ".html");
+            if (File.Exists(hocrBasePath + ".html"))
+                File.Delete(hocrBasePath + ".html");
 
             return result;
         }
