@@ -226,16 +226,16 @@ namespace OCRPDF
 
                         Console.WriteLine(stream.Length);
 
-                        Aspose.Pdf.Page pp = pdfDocument.Pages.Add();
+                        Aspose.Pdf.Page page = pdfDocument.Pages.Add();
                         pdfDocument.Pages.Delete(1);
                         Aspose.Pdf.Image image = new Aspose.Pdf.Image();
                         // Zero margins let the image fill the whole page.
-                        pp.PageInfo.Margin.Bottom = 0;
-                        pp.PageInfo.Margin.Top = 0;
-                        pp.PageInfo.Margin.Left = 0;
-                        pp.PageInfo.Margin.Right = 0;
+                        page.PageInfo.Margin.Bottom = 0;
+                        page.PageInfo.Margin.Top = 0;
+                        page.PageInfo.Margin.Left = 0;
+                        page.PageInfo.Margin.Right = 0;
 
-                        pp.Paragraphs.Add(image);
+                        page.Paragraphs.Add(image);
                         image.ImageStream = stream;
                         // The partly flattened document is saved after every page.
                         pdfDocument.Save(outpath);
