@@ -100,8 +100,7 @@ namespace OCRPDF
             }
             catch (Exception ex)
             {
-                String error = ex.Message;
-                Console.WriteLine("error: " + error + "\n");
+                Console.WriteLine("error: " + ex.Message + "\n");
                 return 0;
             }
 
@@ -122,11 +121,9 @@ namespace OCRPDF
             String outpath = "";
             String type = "";
 
-            int length = args.Length;
-
             // At least three arguments are required: input path, output path and mode. With fewer,
             // no mode runs.
-            if (length >= 3)
+            if (args.Length >= 3)
             {
                 inpath = args[0];
                 outpath = args[1];
@@ -153,8 +150,7 @@ namespace OCRPDF
                 }
                 catch (Exception ex)
                 {
-                    String error = ex.Message;
-                    Console.WriteLine("error: " + error + "\n");
+                    Console.WriteLine("error: " + ex.Message + "\n");
                     ret = -1;
                 }
 
@@ -192,8 +188,7 @@ namespace OCRPDF
                 }
                 catch (Exception ex)
                 {
-                    String error = ex.Message;
-                    Console.WriteLine("error: " + error + "\n");
+                    Console.WriteLine("error: " + ex.Message + "\n");
                     ret = -1;
                 }
 
@@ -244,8 +239,7 @@ namespace OCRPDF
                 }
                 catch (Exception ex)
                 {
-                    String error = ex.Message;
-                    Console.WriteLine("error: " + error + "\n");
+                    Console.WriteLine("error: " + ex.Message + "\n");
                     ret = -1;
                 }
 
@@ -259,8 +253,7 @@ namespace OCRPDF
                     }
                     catch (Exception ex)
                     {
-                        String error = ex.Message;
-                        Console.WriteLine("error: " + error + "\n");
+                        Console.WriteLine("error: " + ex.Message + "\n");
                         ret = -1;
                     }
 
