@@ -56,7 +56,7 @@ namespace OCRPDF
 
             Environment.SetEnvironmentVariable("TESSDATA_PREFIX", Directory.GetCurrentDirectory() + "\\Tesseract-OCR");
 
-            ProcessStartInfo startInfo = new ProcessStartInfo("Tesseract-OCR\\\\tesseract.exe");
+            ProcessStartInfo startInfo = new ProcessStartInfo("Tesseract-OCR\\tesseract.exe");
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             // The paths are quoted, as the temp folder may hold a space.
             startInfo.Arguments = "\"" + imagePath + "\" \"" + hocrBasePath + "\" " + "hocr";
